@@ -35,7 +35,7 @@ namespace GameLog_Monitor
 
         static DiscordClient Discord;
 
-        static string DataSource = "sqlserver.example\\SQLEXPRESS";
+        static string DataSource = Environment.GetEnvironmentVariable("GAMELOG_DATASOURCE") ?? "sqlserver.example\\SQLEXPRESS";
         static string Password = "DATABASE_PASSWORD";
         static string UserID = "sa";
         /// <summary>
