@@ -15,20 +15,28 @@ namespace System.Data.SqlClient
     }
 
     /// <summary>
-    /// Each command runs on its own pooled MariaDB connection, so that several threads can each
-    /// have a reader open at once, as with MultipleActiveResultSets.
+    /// One MariaDB connection, for one thread at a time as with SQL Server. MariaDB allows one open
+    /// reader per connection, which is all that the program's use of MultipleActiveResultSets needs.
     /// </summary>
-    public class SqlConnection
+    public class SqlConnection : IDisposable
     {
-        string Target;
-        bool IsOpen;
+        readonly MySqlConnection Server = new MySqlConnection();
+
+        public SqlConnection()
+        {
+        }
+
+        public SqlConnection(string ConnectionString)
+        {
+            this.ConnectionString = ConnectionString;
+        }
 
         public string ConnectionString
         {
             set
             {
                 DbConnectionStringBuilder Given = new DbConnectionStringBuilder { ConnectionString = value };
-                Target = new MySqlConnectionStringBuilder
+                Server.ConnectionString = new MySqlConnectionStringBuilder
                 {
                     // A SQL Server data source may name an instance after a backslash.
                     Server = Convert.ToString(Given["Data Source"]).Split('\\')[0],
@@ -38,42 +46,39 @@ namespace System.Data.SqlClient
             }
         }
 
+        /// <summary>
+        /// Throws InvalidOperationException when already open.
+        /// </summary>
         public void Open()
         {
-            if (IsOpen)
-                throw new InvalidOperationException("The connection is already open.");
-
-            using (MySqlConnection Server = OpenTarget()) { }
-            IsOpen = true;
-        }
-
-        internal MySqlConnection OpenTarget()
-        {
-            MySqlConnection Server = new MySqlConnection(Target);
             Server.Open();
-            return Server;
         }
 
         public SqlCommand CreateCommand()
         {
-            return new SqlCommand(this);
+            return new SqlCommand(Server);
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
         }
     }
 
     public class SqlCommand : IDisposable
     {
-        readonly SqlConnection Connection;
+        readonly MySqlConnection Server;
         public string CommandText;
 
-        internal SqlCommand(SqlConnection Connection)
+        internal SqlCommand(MySqlConnection Server)
         {
-            this.Connection = Connection;
+            this.Server = Server;
         }
 
         /// <summary>
         /// Rewrites "SELECT TOP n ..." as "SELECT ... LIMIT n" and "db..table" as "db.table".
         /// </summary>
-        MySqlCommand Translate(MySqlConnection Server)
+        MySqlCommand Translate()
         {
             string Sql = CommandText;
             Match Top = Regex.Match(Sql, @"^\s*SELECT\s+TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
@@ -85,13 +90,12 @@ namespace System.Data.SqlClient
 
         public object ExecuteScalar()
         {
-            using (MySqlConnection Server = Connection.OpenTarget())
-                return Translate(Server).ExecuteScalar();
+            return Translate().ExecuteScalar();
         }
 
         public SqlDataReader ExecuteReader()
         {
-            return new SqlDataReader(Translate(Connection.OpenTarget()).ExecuteReader(CommandBehavior.CloseConnection));
+            return new SqlDataReader(Translate().ExecuteReader());
         }
 
         public void Dispose()

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MySqlConnector;
 using Xunit;
 
@@ -47,7 +48,10 @@ namespace GameLog_Monitor.Tests
             }
         }
 
-        public void Execute(string Sql, params object[] Values)
+        /// <summary>
+        /// Runs the SQL and returns the first column of its first row, or null.
+        /// </summary>
+        public object Execute(string Sql, params object[] Values)
         {
             using (MySqlConnection Connection = new MySqlConnection("Server=localhost;User ID=sa;Password=DATABASE_PASSWORD"))
             using (MySqlCommand Command = new MySqlCommand(Sql, Connection))
@@ -56,7 +60,7 @@ namespace GameLog_Monitor.Tests
                     Command.Parameters.AddWithValue(String.Format("@p{0}", i), Values[i]);
 
                 Connection.Open();
-                Command.ExecuteNonQuery();
+                return Command.ExecuteScalar();
             }
         }
 
@@ -159,6 +163,30 @@ namespace GameLog_Monitor.Tests
             Before = DateTime.Now;
             Fixture.Execute("UPDATE ALROTOR_Character.tItem SET nStorageType = 8 WHERE nItemKey = 100");
             Assert.Contains(Fixture.NextLine(), Now(Before, "Alice (12) [Cleric] equiped Short Sword. Item Key: 100. Slot: 0."));
+        }
+
+        [Fact]
+        public void EachMonitorGoesOnAfterItsQueryFails()
+        {
+            // While tCharacter is away, every monitor's query throws.
+            Fixture.Execute("RENAME TABLE ALROTOR_Character.tCharacter TO ALROTOR_Character.tCharacterAway");
+            Thread.Sleep(2000);
+            Fixture.Execute("RENAME TABLE ALROTOR_Character.tCharacterAway TO ALROTOR_Character.tCharacter");
+
+            Fixture.Execute("INSERT INTO ALROTOR_GameLog.tGameLog (nType, dDate, nCharNo) VALUES (17, @p0, 2)", MonitorFixture.LogDate);
+            Assert.Equal("#whatshappeningingame: [12/13/2026 || 22:30] :: Bob was created.", Fixture.NextLine());
+
+            long Key = Convert.ToInt64(Fixture.Execute("SELECT MAX(nItemKey) + 1 FROM ALROTOR_Character.tItem"));
+            Fixture.Execute("INSERT INTO ALROTOR_Character.tItem VALUES (@p0, 3, 2, 9, 7, @p1)", Key, MonitorFixture.LogDate);
+            Assert.Equal(String.Format("#whatshappeningingame: [12/13/2026 || 22:30] :: A new Leather Cap was created. Item Key: {0}. Character Name: Bob. Slot: 7.", Key), Fixture.NextLine());
+
+            DateTime Before = DateTime.Now;
+            Fixture.Execute("UPDATE ALROTOR_Character.tCharacter SET nAdminLevel = 3 WHERE nCharNo = 2");
+            Assert.Contains(Fixture.NextLine(), Now(Before, "Bobs admin level has been changed. Old Admin Level: 2. Admin Level: 3."));
+
+            Before = DateTime.Now;
+            Fixture.Execute("UPDATE ALROTOR_Character.tItem SET nStorageType = 8 WHERE nItemKey = @p0", Key);
+            Assert.Contains(Fixture.NextLine(), Now(Before, String.Format("Bob (30) [Mage] equiped Leather Cap. Item Key: {0}. Slot: 7.", Key)));
         }
     }
 }
