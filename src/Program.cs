@@ -537,13 +537,13 @@ namespace GameLog_Monitor
                                     Console.ForegroundColor = ConsoleColor.Blue;
                                     // tCharacter gives no change time, so the message shows the time
                                     // the change was detected, up to about a second late.
-                                    Channel.SendMessage(String.Format("[{0}] :: {1} has gained admin level. Admin Level: {2}.", Convert.ToDateTime(DateTime.Now).ToString("MM/dd/yyyy || HH:mm"), Admins["sID"], Admins["nAdminLevel"]));
+                                    Channel.SendMessage(String.Format("[{0}] :: {1} has gained admin level. Admin Level: {2}.", DateTime.Now.ToString("MM/dd/yyyy || HH:mm"), Admins["sID"], Admins["nAdminLevel"]));
                                     AdminLevels.Add(Convert.ToInt32(Admins["nCharNo"]), Convert.ToByte(Admins["nAdminLevel"]));
                                 }
                                 else if (AdminLevels[Convert.ToInt32(Admins["nCharNo"])] != Convert.ToInt32(Admins["nAdminLevel"]))
                                 {
                                     Console.ForegroundColor = ConsoleColor.Blue;
-                                    Channel.SendMessage(String.Format("[{0}] :: {1}s admin level has been changed. Old Admin Level: {2}. Admin Level: {3}.", Convert.ToDateTime(DateTime.Now).ToString("MM/dd/yyyy || HH:mm"), Admins["sID"], AdminLevels[Convert.ToInt32(Admins["nCharNo"])], Admins["nAdminLevel"]));
+                                    Channel.SendMessage(String.Format("[{0}] :: {1}s admin level has been changed. Old Admin Level: {2}. Admin Level: {3}.", DateTime.Now.ToString("MM/dd/yyyy || HH:mm"), Admins["sID"], AdminLevels[Convert.ToInt32(Admins["nCharNo"])], Admins["nAdminLevel"]));
                                     AdminLevels[Convert.ToInt32(Admins["nCharNo"])] = Convert.ToByte(Admins["nAdminLevel"]);
                                 }
                             }
