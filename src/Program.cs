@@ -158,9 +158,8 @@ namespace GameLog_Monitor
                 GameLogTimer = new System.Timers.Timer();
                 GameLogTimer.AutoReset = true;
                 GameLogTimer.Elapsed += GameLogTimer_Elapsed;
-                // Game log and equipment are polled every 100 ms, while admins and items (lines
-                // 133 and 139) are polled every 1000 ms. Each interval counts from the end of the
-                // previous run.
+                // Game log and equipment are polled every 100 ms, while admins and items are
+                // polled every 1000 ms. Each interval counts from the end of the previous run.
                 GameLogTimer.Interval = 100;
                 GameLogTimer.Start();
 
